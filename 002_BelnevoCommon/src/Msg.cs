@@ -25,7 +25,7 @@ public enum Msg : byte
     FrameAck = 13,   // viewer -> host: alınan son karenin onayı
     AcceptReq = 14,  // host -> viewer: onay isteği
     AcceptResp = 15, // viewer -> host: onay yanıtı
-    Challenge = 16,
+    AuthChallenge = 16,
     Elevate = 17,
     Chat = 18,       // her iki yön: düz yazı mesajı
     Clip = 19,       // her iki yön: metin panosu eşzamanlaması

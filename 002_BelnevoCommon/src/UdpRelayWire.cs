@@ -35,7 +35,7 @@ public readonly struct UdpFrame
 /// </summary>
 public static class UdpRelayWire
 {
-    public const byte TCtrl = 1;
+    public const byte TypeCtrl = 1;
     public const byte TData = 2;
     public const byte TAck = 3;
     public const byte TKeep = 4;
