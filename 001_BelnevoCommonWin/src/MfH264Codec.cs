@@ -44,6 +44,47 @@ public sealed class MfH264Encoder : IDisposable
         _isAsync = isAsync; _mftOwnsOutBuf = ownsOutBuf; _outBufSize = outBufSize; _pts = 0;
     }
 
+    /// <summary>
+    /// Hardware H.264 MFTs first, in the order MFTEnumEx sorts them, then the software MFT.
+    /// Null when Media Foundation does not start or no MFT configures.
+    /// </summary>
+    public static unsafe MfH264Encoder? TryCreate(int width, int height, int fps, int bitrateBps)
+    {
+        if (!MfRuntime.EnsureStarted()) return null;
+        var iid = MfRuntime.IID_IMFTransform;
+        var inType = new MfRuntime.MFT_REGISTER_TYPE_INFO { guidMajorType = MfRuntime.MFMediaType_Video, guidSubtype = MfRuntime.MFVideoFormat_NV12 };
+        var outType = new MfRuntime.MFT_REGISTER_TYPE_INFO { guidMajorType = MfRuntime.MFMediaType_Video, guidSubtype = MfRuntime.MFVideoFormat_H264 };
+        nint* acts = null;
+        uint count = 0;
+        MfH264Encoder? enc = null;
+        if (MfRuntime.MFTEnumEx(MfRuntime.MFT_CATEGORY_VIDEO_ENCODER, MfRuntime.MFT_ENUM_FLAG_HARDWARE | MfRuntime.MFT_ENUM_FLAG_SORTANDFILTER,
+                &inType, &outType, &acts, &count) >= 0 && acts != null)
+        {
+            try
+            {
+                // Every activation object is released, the one whose MFT was taken too: the
+                // encoder holds its own reference to the MFT.
+                for (uint i = 0; i < count; i++)
+                {
+                    nint mft = 0;
+                    if (enc is null && MfRuntime.ActivateObject(acts[i], &iid, &mft) >= 0 && mft != 0)
+                        enc = TryConfigure(mft, width, height, fps, bitrateBps, isHardware: true);
+                    if (enc is null) MfRuntime.ReleaseCom(ref mft);
+                    MfRuntime.ReleaseCom(ref acts[i]);
+                }
+            }
+            finally { Marshal.FreeCoTaskMem((nint)acts); }
+        }
+        if (enc is not null) return enc;
+
+        var clsid = MfRuntime.CLSID_CMSH264EncoderMFT;
+        nint sw = 0;
+        if (MfRuntime.CoCreateInstance(&clsid, 0, MfRuntime.CLSCTX_INPROC_SERVER, &iid, &sw) < 0 || sw == 0) return null;
+        enc = TryConfigure(sw, width, height, fps, bitrateBps, isHardware: false);
+        if (enc is null) MfRuntime.ReleaseCom(ref sw);
+        return enc;
+    }
+
     private static unsafe MfH264Encoder? TryConfigure(nint mft, int w, int h, int fps, int bitrateBps, bool isHardware)
     {
         nint attrs = 0, oty = 0, ity = 0, evGen = 0, codec = 0;

@@ -192,6 +192,131 @@ public static class MfRuntime
     /// </summary>
     internal static unsafe nint* Vtbl(nint obj) => *(nint**)obj;
 
+    // COM calls through the vtable. Slot numbers follow the Windows SDK headers: IUnknown 0-2,
+    // IMFAttributes 3-32 (IMFMediaType, IMFSample, IMFMediaEvent and IMFActivate extend it from 33).
+
+    /// <summary>IUnknown::Release (slot 2) when p is not zero, then p = 0.</summary>
+    internal static unsafe void ReleaseCom(ref nint p)
+    {
+        if (p == 0) return;
+        ((delegate* unmanaged[Stdcall]<nint, uint>)Vtbl(p)[2])(p);
+        p = 0;
+    }
+
+    /// <summary>IUnknown::QueryInterface (slot 0).</summary>
+    internal static unsafe int QueryInterface(nint obj, Guid* iid, nint* ppv) =>
+        ((delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)Vtbl(obj)[0])(obj, iid, ppv);
+
+    /// <summary>IMFAttributes::GetUINT32 (slot 7).</summary>
+    internal static unsafe int AttrGetU32(nint attrs, Guid* key, uint* value) =>
+        ((delegate* unmanaged[Stdcall]<nint, Guid*, uint*, int>)Vtbl(attrs)[7])(attrs, key, value);
+
+    /// <summary>IMFAttributes::GetUINT64 (slot 8).</summary>
+    internal static unsafe int AttrGetU64(nint attrs, Guid* key, ulong* value) =>
+        ((delegate* unmanaged[Stdcall]<nint, Guid*, ulong*, int>)Vtbl(attrs)[8])(attrs, key, value);
+
+    /// <summary>IMFAttributes::GetGUID (slot 10).</summary>
+    internal static unsafe int AttrGetGuid(nint attrs, Guid* key, Guid* value) =>
+        ((delegate* unmanaged[Stdcall]<nint, Guid*, Guid*, int>)Vtbl(attrs)[10])(attrs, key, value);
+
+    /// <summary>IMFAttributes::SetUINT32 (slot 21).</summary>
+    internal static unsafe int AttrSetU32(nint attrs, Guid* key, uint value) =>
+        ((delegate* unmanaged[Stdcall]<nint, Guid*, uint, int>)Vtbl(attrs)[21])(attrs, key, value);
+
+    /// <summary>IMFAttributes::SetUINT64 (slot 22).</summary>
+    internal static unsafe int AttrSetU64(nint attrs, Guid* key, ulong value) =>
+        ((delegate* unmanaged[Stdcall]<nint, Guid*, ulong, int>)Vtbl(attrs)[22])(attrs, key, value);
+
+    /// <summary>IMFAttributes::SetGUID (slot 24).</summary>
+    internal static unsafe int AttrSetGuid(nint attrs, Guid* key, Guid* value) =>
+        ((delegate* unmanaged[Stdcall]<nint, Guid*, Guid*, int>)Vtbl(attrs)[24])(attrs, key, value);
+
+    /// <summary>IMFActivate::ActivateObject (slot 33).</summary>
+    internal static unsafe int ActivateObject(nint activate, Guid* iid, nint* ppv) =>
+        ((delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)Vtbl(activate)[33])(activate, iid, ppv);
+
+    /// <summary>IMFTransform::GetOutputStreamInfo (slot 7).</summary>
+    internal static unsafe int MftGetOutInfo(nint mft, uint stream, MFT_OUTPUT_STREAM_INFO* info) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, MFT_OUTPUT_STREAM_INFO*, int>)Vtbl(mft)[7])(mft, stream, info);
+
+    /// <summary>IMFTransform::GetAttributes (slot 8).</summary>
+    internal static unsafe int MftGetAttrs(nint mft, nint* attrs) =>
+        ((delegate* unmanaged[Stdcall]<nint, nint*, int>)Vtbl(mft)[8])(mft, attrs);
+
+    /// <summary>IMFTransform::GetOutputAvailableType (slot 14).</summary>
+    internal static unsafe int MftGetOutAvailType(nint mft, uint stream, uint index, nint* type) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, uint, nint*, int>)Vtbl(mft)[14])(mft, stream, index, type);
+
+    /// <summary>IMFTransform::SetInputType (slot 15).</summary>
+    internal static unsafe int MftSetInType(nint mft, uint stream, nint type, uint flags) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, nint, uint, int>)Vtbl(mft)[15])(mft, stream, type, flags);
+
+    /// <summary>IMFTransform::SetOutputType (slot 16).</summary>
+    internal static unsafe int MftSetOutType(nint mft, uint stream, nint type, uint flags) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, nint, uint, int>)Vtbl(mft)[16])(mft, stream, type, flags);
+
+    /// <summary>IMFTransform::ProcessMessage (slot 23).</summary>
+    internal static unsafe int MftMessage(nint mft, uint message, nuint param) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, nuint, int>)Vtbl(mft)[23])(mft, message, param);
+
+    /// <summary>IMFTransform::ProcessInput (slot 24).</summary>
+    internal static unsafe int MftProcessIn(nint mft, uint stream, nint sample, uint flags) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, nint, uint, int>)Vtbl(mft)[24])(mft, stream, sample, flags);
+
+    /// <summary>IMFTransform::ProcessOutput (slot 25).</summary>
+    internal static unsafe int MftProcessOut(nint mft, uint flags, uint count, MFT_OUTPUT_DATA_BUFFER* buffers, uint* status) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, uint, MFT_OUTPUT_DATA_BUFFER*, uint*, int>)Vtbl(mft)[25])(mft, flags, count, buffers, status);
+
+    /// <summary>IMFMediaBuffer::Lock (slot 3).</summary>
+    internal static unsafe int BufLock(nint buf, byte** data, uint* maxLen, uint* curLen) =>
+        ((delegate* unmanaged[Stdcall]<nint, byte**, uint*, uint*, int>)Vtbl(buf)[3])(buf, data, maxLen, curLen);
+
+    /// <summary>IMFMediaBuffer::Unlock (slot 4).</summary>
+    internal static unsafe int BufUnlock(nint buf) =>
+        ((delegate* unmanaged[Stdcall]<nint, int>)Vtbl(buf)[4])(buf);
+
+    /// <summary>IMFMediaBuffer::SetCurrentLength (slot 6).</summary>
+    internal static unsafe int BufSetLen(nint buf, uint len) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, int>)Vtbl(buf)[6])(buf, len);
+
+    /// <summary>IMFSample::SetSampleTime (slot 36), in 100 ns units.</summary>
+    internal static unsafe int SampleSetTime(nint sample, long time) =>
+        ((delegate* unmanaged[Stdcall]<nint, long, int>)Vtbl(sample)[36])(sample, time);
+
+    /// <summary>IMFSample::SetSampleDuration (slot 38), in 100 ns units.</summary>
+    internal static unsafe int SampleSetDur(nint sample, long duration) =>
+        ((delegate* unmanaged[Stdcall]<nint, long, int>)Vtbl(sample)[38])(sample, duration);
+
+    /// <summary>IMFSample::ConvertToContiguousBuffer (slot 41).</summary>
+    internal static unsafe int SampleToContigBuf(nint sample, nint* buf) =>
+        ((delegate* unmanaged[Stdcall]<nint, nint*, int>)Vtbl(sample)[41])(sample, buf);
+
+    /// <summary>IMFSample::AddBuffer (slot 42).</summary>
+    internal static unsafe int SampleAddBuf(nint sample, nint buf) =>
+        ((delegate* unmanaged[Stdcall]<nint, nint, int>)Vtbl(sample)[42])(sample, buf);
+
+    /// <summary>IMFMediaEventGenerator::GetEvent (slot 3).</summary>
+    internal static unsafe int EvGenGet(nint gen, uint flags, nint* ev) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)Vtbl(gen)[3])(gen, flags, ev);
+
+    /// <summary>IMFMediaEvent::GetType (slot 33).</summary>
+    internal static unsafe int EvGetType(nint ev, uint* type) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint*, int>)Vtbl(ev)[33])(ev, type);
+
+    /// <summary>ICodecAPI::SetValue (slot 9) with a VT_BOOL; true is -1.</summary>
+    internal static unsafe int CodecSetBool(nint codec, Guid* api, bool value)
+    {
+        var v = new VARIANT { vt = 11 /*VT_BOOL*/, boolVal = (short)(value ? -1 : 0) };
+        return ((delegate* unmanaged[Stdcall]<nint, Guid*, VARIANT*, int>)Vtbl(codec)[9])(codec, api, &v);
+    }
+
+    /// <summary>ICodecAPI::SetValue (slot 9) with a VT_UI4.</summary>
+    internal static unsafe int CodecSetU32(nint codec, Guid* api, uint value)
+    {
+        var v = new VARIANT { vt = 19 /*VT_UI4*/, uintVal = value };
+        return ((delegate* unmanaged[Stdcall]<nint, Guid*, VARIANT*, int>)Vtbl(codec)[9])(codec, api, &v);
+    }
+
     internal static unsafe void BgraToNv12(Bitmap src, byte* dstNv12, int w, int h)
     {
         // The byte offsets below assume this 4-byte B,G,R,X order; the fourth byte is never read.
