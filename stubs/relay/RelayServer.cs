@@ -26,7 +26,7 @@ public sealed class RelayServer : IDisposable
     readonly Dictionary<string, Sess> _sess = new();
     readonly Dictionary<uint, Pair> _pairs = new();
     readonly Dictionary<string, Chal> _chal = new();
-    /// Uç başına son istek ve yanıtı: aynı baytlarla gelen yeniden deneme aynı yanıtı alır.
+    /// Uç başına son istek ve yanıtı: aynı baytlarla gelen yeniden deneme (SendCtrlWait) aynı yanıtı alır.
     readonly Dictionary<IPEndPoint, (byte[] Req, byte[] Reply)> _last = new();
     uint _pairNo;
 
@@ -125,12 +125,13 @@ public sealed class RelayServer : IDisposable
         }
         if (verb == "HELLO")
             ok = q is ["PROVE", var rp, _, ..] && Open(2) is { } secret && ProofOk(secret, "tcp-reg", c, rp) && Admit(id, secret);
-        else
+        else if (q is ["RPROOF", var xp, _] && stored is not null && ProofOk(stored, "tcp-rotate", c, xp)
+            && Open(2) is { } next && UdpBootstrap.IsStrong(next))
         {
-            ok = q is ["RPROOF", var xp, _] && stored is not null && ProofOk(stored, "tcp-rotate", c, xp)
-                && Open(2) is { } next && UdpBootstrap.IsStrong(next);
-            if (ok) lock (_gate) _secrets[id] = Open(2)!;
+            lock (_gate) _secrets[id] = next;
+            ok = true;
         }
+        else ok = false;
         await NetText.WriteLineAsync(s, ok ? "OK" : "NO", ct);
     }
 
@@ -144,8 +145,9 @@ public sealed class RelayServer : IDisposable
             try { r = await _udp.ReceiveAsync(_cts.Token); }
             catch (SocketException) { continue; }
             catch (Exception) { return; }
+            // Bozuk bir datagram döngüyü durdurmaz.
             try { lock (_gate) OnDatagram(r.Buffer, r.RemoteEndPoint); }
-            catch (Exception e) when (e is CryptographicException or FormatException or SocketException) { }
+            catch (Exception) { }
         }
     }
 
