@@ -26,8 +26,9 @@ public sealed class RelayServer : IDisposable
     readonly Dictionary<string, Sess> _sess = new();
     readonly Dictionary<uint, Pair> _pairs = new();
     readonly Dictionary<string, Chal> _chal = new();
-    /// Uç başına son istek ve yanıtı: aynı baytlarla gelen yeniden deneme (SendCtrlWait) aynı yanıtı alır.
-    readonly Dictionary<IPEndPoint, (byte[] Req, byte[] Reply)> _last = new();
+    /// Uç başına son istek ve yanıtı: aynı baytlarla gelen yeniden deneme (SendCtrlWait) aynı yanıtı,
+    /// mühürlüyse yeni bir seriyle, yeniden alır.
+    readonly Dictionary<IPEndPoint, (byte[] Req, Reply Reply)> _last = new();
     uint _pairNo;
 
     public string PublicKeyHex { get; }
@@ -156,9 +157,9 @@ public sealed class RelayServer : IDisposable
         if (!UdpRelayWire.TryParse(d, d.Length, out var f)) return;
         if (f.Pair != 0) { Forward(f.Pair, d, ep); return; }
         if (f.Type != Ctrl) return;
-        if (_last.TryGetValue(ep, out var last) && last.Req.AsSpan().SequenceEqual(d)) { _udp.Send(last.Reply, ep); return; }
+        if (_last.TryGetValue(ep, out var last) && last.Req.AsSpan().SequenceEqual(d)) { _udp.Send(Wire(last.Reply), ep); return; }
         var body = d.AsSpan(f.Off, f.Len).ToArray();
-        byte[]? reply;
+        Reply? reply;
         if (UdpAead.LooksSealed(body))
         {
             // Mühürlü kare oturum kimliğiyle bulunur; açılır, sonra oturumun yeniden oynatma penceresinden geçer.
@@ -169,9 +170,9 @@ public sealed class RelayServer : IDisposable
         }
         else if (UdpBootstrap.TryParse(Encoding.UTF8.GetString(body), out var m)) reply = OnClear(m, ep);
         else return;
-        if (reply is null) return;
-        _last[ep] = (d, reply);
-        _udp.Send(reply, ep);
+        if (reply is not { } r) return;
+        _last[ep] = (d, r);
+        _udp.Send(Wire(r), ep);
     }
 
     /// Veri kareleri (pair ≠ 0) eşin öbür ucuna olduğu gibi gider.
@@ -184,7 +185,7 @@ public sealed class RelayServer : IDisposable
         _udp.Send(d, to);
     }
 
-    byte[]? OnClear(CtrlMsg m, IPEndPoint ep)
+    Reply? OnClear(CtrlMsg m, IPEndPoint ep)
     {
         if (m.Op == "hello")
         {
@@ -208,7 +209,7 @@ public sealed class RelayServer : IDisposable
                 var h = new Host(c.Id, ep) { Seen = Now };
                 h.S = AddSess(UdpBootstrap.HostSessionKey(secret, eph, c.NonceB), UdpAead.NewSessionId(), h);
                 _hosts[c.Id] = h;
-                return Seal(h.S, m, "ok");
+                return Sealed(h.S, m, "ok");
             }
             if (!_hosts.TryGetValue(c.Id, out var host) || Now - host.Seen > HostAliveMs) return Clear(m, "notfound");
             if (host.Paired is { } cur && Now - cur.Seen < PairIdleMs) return Clear(m, "busy");
@@ -218,12 +219,12 @@ public sealed class RelayServer : IDisposable
             _sess[p.S.Hex] = p.S;
             _pairs[p.No] = host.Paired = p;
             JsonObject Material() => new() { ["pair"] = p.No, ["k"] = Convert.ToHexString(p.K), ["sid"] = Convert.ToHexString(p.Sid) };
-            _udp.Send(Seal(host.S, null, "ring", Material()), host.Ctrl);
-            return Seal(new Sess(UdpBootstrap.ViewerKey(st, eph, c.NonceB), UdpAead.NewSessionId()), m, "ok", Material());
+            _udp.Send(Wire(Sealed(host.S, null, "ring", Material())), host.Ctrl);
+            return Sealed(new Sess(UdpBootstrap.ViewerKey(st, eph, c.NonceB), UdpAead.NewSessionId()), m, "ok", Material());
         }
     }
 
-    byte[]? OnSealed(Sess s, CtrlMsg m, IPEndPoint ep)
+    Reply? OnSealed(Sess s, CtrlMsg m, IPEndPoint ep)
     {
         switch (m.Op)
         {
@@ -232,21 +233,21 @@ public sealed class RelayServer : IDisposable
                 return null;
             case "session" when m.Role == "viewer" && s.Pair is { } vp && vp.No == m.Pair:
                 vp.ViewerEp = ep;
-                return Seal(s, m, "ok");
+                return Sealed(s, m, "ok");
             case "session" when m.Role == "host" && s.Host is { } h && _pairs.TryGetValue(m.Pair, out var hp) && hp.Host == h:
                 hp.HostEp = ep;
-                return Seal(s, m, "ok");
+                return Sealed(s, m, "ok");
             case "rotate" when s.Host is { } rh && m.Id == rh.Id && m.Next is { } next && UdpBootstrap.IsStrong(next):
                 _secrets[rh.Id] = next;
                 var key = UdpAead.NewKey();
                 var sid = UdpAead.NewSessionId();
                 // Yanıt eski oturumla mühürlenir; ardından denetim oturumu yenisine geçer.
-                var ok = Seal(s, m, "ok", new() { ["skey"] = Convert.ToHexString(key), ["sid"] = Convert.ToHexString(sid) });
+                var ok = Sealed(s, m, "ok", new() { ["skey"] = Convert.ToHexString(key), ["sid"] = Convert.ToHexString(sid) });
                 _sess.Remove(s.Hex);
                 rh.S = AddSess(key, sid, rh);
                 return ok;
             default:
-                return Seal(s, m, "reject");
+                return Sealed(s, m, "reject");
         }
     }
 
@@ -265,14 +266,20 @@ public sealed class RelayServer : IDisposable
         return Encoding.UTF8.GetBytes(o.ToJsonString());
     }
 
-    static byte[] Clear(CtrlMsg req, string op, JsonObject? o = null) => UdpRelayWire.Encode(0, Ctrl, 0, Json(req, op, o));
+    static Reply Clear(CtrlMsg req, string op, JsonObject? o = null) => new(null, Json(req, op, o));
 
-    /// Relay'den istemciye yön anahtarıyla mühürler; seri ve nonce sayacı oturum başına birlikte artar.
-    static byte[] Seal(Sess s, CtrlMsg? req, string op, JsonObject? o = null)
+    static Reply Sealed(Sess s, CtrlMsg? req, string op, JsonObject? o = null) => new(s, Json(req, op, o));
+
+    /// Düz ya da relay'den istemciye yön anahtarıyla mühürlü kare; seri ve nonce sayacı oturum başına birlikte artar.
+    static byte[] Wire(Reply r)
     {
+        if (r.S is not { } s) return UdpRelayWire.Encode(0, Ctrl, 0, r.Json);
         var n = ++s.TxN;
-        return UdpRelayWire.Encode(0, Ctrl, n, UdpAead.Seal(s.Tx, s.Sid, 0, Ctrl, n, n, Json(req, op, o)));
+        return UdpRelayWire.Encode(0, Ctrl, n, UdpAead.Seal(s.Tx, s.Sid, 0, Ctrl, n, n, r.Json));
     }
+
+    /// Bir denetim yanıtı: JSON'u ve mühürleneceği oturum (düzse null).
+    readonly record struct Reply(Sess? S, byte[] Json);
 
     public void Dispose()
     {
