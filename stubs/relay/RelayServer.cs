@@ -307,7 +307,7 @@ public sealed class RelayServer : IDisposable
         public readonly string Hex = Convert.ToHexString(sid);
         public readonly byte[] Rx = UdpAead.DeriveKey(key, sid, UdpAead.DirClientToRelay);
         public readonly byte[] Tx = UdpAead.DeriveKey(key, sid, UdpAead.DirRelayToClient);
-        public Window Win;
+        public ReplayWindow Win;
         public uint TxN;
         public Host? Host;
         public Pair? Pair;
@@ -330,27 +330,5 @@ public sealed class RelayServer : IDisposable
         public Sess S = null!;
         public IPEndPoint? HostEp, ViewerEp;
         public long Seen;
-    }
-
-    /// 64 genişlikli kayan pencere: her seri bir kez kabul edilir.
-    struct Window
-    {
-        uint _top;
-        ulong _seen;
-
-        public bool Accept(uint seq)
-        {
-            if (_seen == 0 || seq > _top)
-            {
-                var shift = _seen == 0 ? 64 : Math.Min(seq - _top, 64u);
-                _seen = (shift >= 64 ? 0 : _seen << (int)shift) | 1;
-                _top = seq;
-                return true;
-            }
-            var back = _top - seq;
-            if (back >= 64 || (_seen >> (int)back & 1) != 0) return false;
-            _seen |= 1UL << (int)back;
-            return true;
-        }
     }
 }
