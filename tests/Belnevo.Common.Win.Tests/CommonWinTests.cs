@@ -78,7 +78,8 @@ public class CommonWinTests
                 Assert.Fail($"piksel {i / 4 % w},{i / 4 / w} kanal {i % 4}: {px[i]} -> {back[i]}");
     }
 
-    private static byte[] Pixels(Bitmap b, byte[]? set)
+    /// <summary>Reads the bitmap's BGRX bytes, or writes set into it.</summary>
+    internal static byte[] Pixels(Bitmap b, byte[]? set)
     {
         var d = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), set is null ? ImageLockMode.ReadOnly : ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
         try

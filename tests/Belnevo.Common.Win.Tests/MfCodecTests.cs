@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
 
 namespace Belnevo.Common.Win.Tests;
 
@@ -68,28 +67,16 @@ public class MfCodecTests
                 int x = i / 4 % W / 2, y = i / 4 / W / 2;
                 px[i] = (byte)(i % 4 == 0 ? x * 9 + f * 40 : i % 4 == 1 ? y * 7 + f * 3 : (x + y) * 5 + f * 20);
             }
-            Pixels(src, px);
+            CommonWinTests.Pixels(src, px);
             var au = enc.Encode(src, f == forceAt, out bool key);
             Assert.NotNull(au);
             keys.Add(key);
             Assert.True(dec!.Decode(au!, dst));
-            var back = Pixels(dst, null);
+            var back = CommonWinTests.Pixels(dst, null);
             for (int i = 0; i < px.Length; i++)
                 if (i % 4 != 3 && Math.Abs(back[i] - px[i]) > 3)
                     Assert.Fail($"kare {f}, piksel {i / 4 % W},{i / 4 / W} kanal {i % 4}: {px[i]} -> {back[i]}");
         }
         return keys;
-    }
-
-    private static byte[] Pixels(Bitmap b, byte[]? set)
-    {
-        var d = b.LockBits(new Rectangle(0, 0, W, H), set is null ? ImageLockMode.ReadOnly : ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
-        try
-        {
-            var px = set ?? new byte[W * H * 4];
-            if (set is null) Marshal.Copy(d.Scan0, px, 0, px.Length); else Marshal.Copy(px, 0, d.Scan0, px.Length);
-            return px;
-        }
-        finally { b.UnlockBits(d); }
     }
 }
