@@ -37,12 +37,11 @@ public static class AuthCrypto {
             char c = char.IsControl(raw) ? ' ' : raw;
             if (char.IsWhiteSpace(c)) {
                 if (sb.Length > 0 && !pendingSpace) { sb.Append(' '); pendingSpace = true; }
+                if (sb.Length >= MaxCallerNameChars) break;
                 continue;
             }
             sb.Append(c);
             pendingSpace = false;
-            // Only a non-space character triggers this check, so a whitespace run never ends the
-            // loop on its own.
             if (sb.Length >= MaxCallerNameChars) break;
         }
         // Trim removes the single trailing space a whitespace run at the end of the input leaves

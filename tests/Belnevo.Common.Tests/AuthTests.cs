@@ -68,6 +68,8 @@ public class AuthTests
         var (label, err) = await Run(s => HostCheck(s, "doğru-parola"), Viewer("doğru-parola"));
         Assert.Null(err);
         Assert.Equal("Name (123 456 789)", label);
+        // Bir boşluk sınırı aşmasın: 31 harf + boşluk + "bcd" en çok MaxCallerNameChars kalır.
+        Assert.Equal(new string('a', 31), AuthCrypto.FormatCallerLabel(new string('a', 31) + " bcd", null));
     }
 
     [Fact]
