@@ -76,7 +76,7 @@ public static class AppUpdater
     // CERT_E_UNTRUSTEDROOT / CERT_E_UNTRUSTEDTESTROOT — pinlenmiş yerel test kökü doğrulanırken
     // sistem güven deposu test kökünü henüz reddedebilir; bu durumda SHA-256 pin kontrolüyle devam edilir.
     private const int CertEUntrustedRoot = unchecked((int)0x800B0109);
-    private const int CertEUntrustedTestRoot = unchecked((int)0x800B0112);
+    private const int CertEUntrustedTestRoot = unchecked((int)0x800B010D);
 
     /// <summary>
     /// Manifest imzasını pinlenmiş yayıncı sertifikasının açık anahtarıyla RSA-SHA256 doğrular.
