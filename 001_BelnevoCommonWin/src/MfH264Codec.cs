@@ -252,9 +252,9 @@ public sealed class MfH264Encoder : IDisposable
             MfRuntime.CodecSetU32(_codec, &key, 1);
         }
 
-        // NV12 is a full-resolution Y plane plus a half-height interleaved UV plane, for example
-        // 1920x1080 gives 3,110,400 bytes.
-        uint yuvSize = (uint)(Width * Height * 3 / 2);
+        // NV12 is a full-resolution Y plane plus a half-height interleaved UV plane (an odd height
+        // rounds up), for example 1920x1080 gives 3,110,400 bytes.
+        uint yuvSize = (uint)(Width * Height + Width * ((Height + 1) / 2));
         nint mbuf = 0, sample = 0;
         try
         {

@@ -221,7 +221,7 @@ static void queue_event(Mft *m, uint32_t met) {
 }
 /* An asynchronous MFT refuses calls until its client sets MF_TRANSFORM_ASYNC_UNLOCK. */
 #define CHECK_LOCK(m) if ((m)->kind == M_HW && !u32_or((m)->attrs, UNLOCK, 0)) return MF_E_TRANSFORM_ASYNC_LOCKED
-static uint32_t nv12_size(Mft *m) { return m->w * m->h * 3 / 2; }
+static uint32_t nv12_size(Mft *m) { return m->w * m->h + m->w * ((m->h + 1) / 2); }
 static uint32_t max_au(Mft *m) { return nv12_size(m) * 3 / 2 + 32; }  /* escapes, SPS, start codes */
 
 static HRESULT t_outinfo(Mft *m, uint32_t id, OutInfo *info) {
@@ -404,7 +404,7 @@ static HRESULT t_output(Mft *m, uint32_t flags, uint32_t count, OutBuf *out, uin
     if (m->kind == M_DEC) {
         memset(b->data, 0, len);
         for (uint32_t y = 0; y < m->h; y++) memcpy(b->data + y * m->stride, m->pending + y * m->w, m->w);
-        for (uint32_t y = 0; y < m->h / 2; y++)
+        for (uint32_t y = 0; y < (m->h + 1) / 2; y++)
             memcpy(b->data + (m->sliceh + y) * m->stride, m->pending + (m->h + y) * m->w, m->w);
     } else {
         memcpy(b->data, m->pending, len);

@@ -39,6 +39,16 @@ public class MfCodecTests
     }
 
     [Fact]
+    public void OddHeightFramesEncode()
+    {
+        // BgraToNv12 writes (h + 1) / 2 chroma rows, one more than W * h * 3 / 2 leaves room for.
+        using var enc = MfH264Encoder.TryCreate(W, H + 1, 30, 2_000_000);
+        using var src = new Bitmap(W, H + 1, PixelFormat.Format32bppRgb);
+        for (int f = 0; f < 3; f++)
+            Assert.NotNull(enc!.Encode(src, false, out _));
+    }
+
+    [Fact]
     public void DecoderIsAvailableAndEmptyInputDecodesNothing()
     {
         Assert.True(MfH264Decoder.IsAvailable());
