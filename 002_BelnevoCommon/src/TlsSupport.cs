@@ -60,12 +60,12 @@ public static class TlsSupport
         return ssl;
     }
 
-    public static async Task<SslStream> WrapClientAsync(Stream inner)
+    public static async Task<SslStream> WrapClientAsync(Stream inner, string expectedFingerprint)
     {
+        // Without a PIN any self-signed "BELNEVO Host" certificate would pass.
+        ArgumentException.ThrowIfNullOrEmpty(expectedFingerprint);
         var ssl = new SslStream(inner, leaveInnerStreamOpen: false);
-        // No fingerprint is passed here, so acceptance rests on the validity window and the
-        // subject alone.
-        await ssl.AuthenticateAsClientAsync(ClientOptions());
+        await ssl.AuthenticateAsClientAsync(ClientOptions(expectedFingerprint));
         return ssl;
     }
 

@@ -27,8 +27,7 @@ public class AuthTests
         Exception? err = null;
         try
         {
-            await using var ssl = new SslStream(client.GetStream());
-            await ssl.AuthenticateAsClientAsync(TlsSupport.ClientOptions(pin ?? AuthCrypto.Fingerprint(Cert)));
+            await using var ssl = await TlsSupport.WrapClientAsync(client.GetStream(), pin ?? AuthCrypto.Fingerprint(Cert));
             await view(ssl);
         }
         catch (Exception e) { err = e; client.Close(); }
