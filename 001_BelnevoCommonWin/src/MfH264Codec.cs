@@ -25,6 +25,7 @@ public sealed class MfH264Encoder : IDisposable
     private int _needInputBudget;   // outstanding NeedMoreInput budget (granted via events)
     private readonly Queue<(byte[] nal, bool key)> _pendingOut = new();
     private long _pts;
+    private readonly long _frameDuration;   // one frame at the configured fps, in 100ns units
     private int _bitrateBps;
     private bool _disposed;
     public int Width { get; }
@@ -42,6 +43,7 @@ public sealed class MfH264Encoder : IDisposable
         Width = w; Height = h; _bitrateBps = bitrateBps;
         _mft = mft; _evGen = evGen; _codec = codec; IsHardware = isHardware;
         _isAsync = isAsync; _mftOwnsOutBuf = ownsOutBuf; _outBufSize = outBufSize; _pts = 0;
+        _frameDuration = 10_000_000L / fps;
     }
 
     /// <summary>
@@ -268,8 +270,8 @@ public sealed class MfH264Encoder : IDisposable
             if (MfRuntime.MFCreateSample(&sample) < 0 || sample == 0) return null;
             MfRuntime.SampleAddBuf(sample, mbuf);
             MfRuntime.SampleSetTime(sample, _pts);
-            MfRuntime.SampleSetDur(sample, 333333); // ~30fps in 100ns units
-            _pts += 333333;
+            MfRuntime.SampleSetDur(sample, _frameDuration);
+            _pts += _frameDuration;
 
             int ir = MfRuntime.MftProcessIn(_mft, 0, sample, 0);
             // The input is retried only once after one output read. A second refusal falls through
