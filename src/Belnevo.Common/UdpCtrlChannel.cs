@@ -121,23 +121,23 @@ internal sealed class UdpCtrlChannel : IDisposable
                 {
                     var r = await _sock.ReceiveAsync(_rxCts.Token);
                     // Frames from any other endpoint are dropped before parsing.
-                    if (!r.RemoteEndPoint.Equals(_remote)) continue; // V4: yabancı kaynak çerçevesi yok sayılır
+                    if (!r.RemoteEndPoint.Equals(_remote)) continue; // yabancı kaynak çerçevesi yok sayılır
                     // Only control frames with pair 0 and a body of at most 4096 bytes reach
                     // decryption.
                     if (!UdpRelayWire.TryParse(r.Buffer, r.Buffer.Length, out var f) || f.Type != UdpRelayWire.TypeCtrl || f.Pair != 0 || f.Len > 4096) continue;
-                    if (!TryReadControl(f, out var json)) continue; // 2.4: sırrı bilmeyenin sahteleyemeyeceği tek hâl
+                    if (!TryReadControl(f, out var json)) continue; // sırrı bilmeyenin sahteleyemeyeceği tek hâl
                     HandleCtrl(json);
                 }
             }
             catch (OperationCanceledException) { }
-            catch (Exception ex) { _lastLoopError = ex.Message; } // 1.6: sessiz yutma yerine görünür
+            catch (Exception ex) { _lastLoopError = ex.Message; } // sessiz yutma yerine görünür
         });
     }
 
     private bool TryReadControl(UdpFrame f, out string json)
     {
         json = "";
-        byte[] body = f.Buf.AsSpan(f.Off, f.Len).ToArray(); // yayılım garantisi yok; kasıtlı kopya (eski referans-sakla hatası)
+        byte[] body = f.Buf.AsSpan(f.Off, f.Len).ToArray(); // yayılım garantisi yok; kasıtlı kopya
         byte[]? rx; byte[]? sessionIdCopy; byte[]? arm;
         // Keys are snapshotted under the lock and used outside it, so decryption does not hold
         // _gate.
@@ -148,7 +148,7 @@ internal sealed class UdpCtrlChannel : IDisposable
             // touched. A forged frame can therefore never advance the window.
             if (!UdpAead.TryOpen(rx, f.Pair, f.Type, f.Seq, body, out var pt)) return false;
             if (!UdpAead.TryReadSession(body, out var wireSession) || !wireSession.AsSpan().SequenceEqual(sessionIdCopy)) return false;
-            if (!AcceptSeq(f.Seq)) return false; // S9: yeniden oynatma penceresi
+            if (!AcceptSeq(f.Seq)) return false; // yeniden oynatma penceresi
             json = Encoding.UTF8.GetString(pt);
             return true;
         }
@@ -210,7 +210,7 @@ internal sealed class UdpCtrlChannel : IDisposable
     {
         JsonElement obj;
         // Clone because the document is disposed when this statement ends.
-        try { using var doc = JsonDocument.Parse(json); obj = doc.RootElement.Clone(); } catch { return; } // 2.6: parse edip ortadan at, ipucu yok
+        try { using var doc = JsonDocument.Parse(json); obj = doc.RootElement.Clone(); } catch { return; } // parse edip ortadan at, ipucu yok
         if (obj.ValueKind != JsonValueKind.Object) return;
         var op = obj.TryGetProperty("op", out var o) ? o.GetString() : null;
         var req = obj.TryGetProperty("requestId", out var r) ? r.GetString() : null;
@@ -258,7 +258,7 @@ internal sealed class UdpCtrlChannel : IDisposable
         var datagram = EncodeCtrl(Encoding.UTF8.GetBytes(json));
         for (int attempt = 0; attempt < tries; attempt++)
         {
-            // 1.5/1.7: beklenti HER göndermeden ÖNCE kaydolur — önce-kaydol-sonra-gönder düzeni
+            // beklenti HER göndermeden ÖNCE kaydolur — önce-kaydol-sonra-gönder düzeni
             // Task.WhenAny, dağıtım (HandleCtrl) ile aralarındaki yarışı kapatır.
             var tcs = RegisterPending(msg.RequestId);
             try { _sock.Send(datagram); }
@@ -277,7 +277,7 @@ internal sealed class UdpCtrlChannel : IDisposable
     public void SendFireForget(string json)
     {
         try { _sock.Send(EncodeCtrl(Encoding.UTF8.GetBytes(json))); }
-        catch (SocketException ex) { _lastLoopError = ex.SocketErrorCode.ToString(); } // 1.6: gönderim hatası görünür kalır
+        catch (SocketException ex) { _lastLoopError = ex.SocketErrorCode.ToString(); } // gönderim hatası görünür kalır
     }
 
     /// <summary>Kontrol zarfı: bootstrap ya da şifreli yol — relay ikisini de aynı imzayla taşır.</summary>
