@@ -48,8 +48,8 @@ internal sealed class UdpCtrlChannel : IDisposable
             _sessionKey = key;
             // Each direction gets its own key from the same secret and session id. A frame sealed
             // for the relay (c2r) therefore never opens as an incoming (r2c) frame.
-            _txKey = UdpAead.DeriveKey(key, sessionId, "belnevo-aead-c2r-v2");
-            _rxKey = UdpAead.DeriveKey(key, sessionId, "belnevo-aead-r2c-v2");
+            _txKey = UdpAead.DeriveKey(key, sessionId, UdpAead.DirClientToRelay);
+            _rxKey = UdpAead.DeriveKey(key, sessionId, UdpAead.DirRelayToClient);
             _sessionId = sessionId;
             _armKey = null;
             // Sequence numbers under the new keys start over, so the old window must not carry
@@ -157,7 +157,7 @@ internal sealed class UdpCtrlChannel : IDisposable
         if (arm is not null && UdpAead.LooksSealed(body))
         {
             if (!UdpAead.TryReadSession(body, out var firstSid)) return false;
-            var firstIn = UdpAead.DeriveKey(arm, firstSid, "belnevo-aead-r2c-v2");
+            var firstIn = UdpAead.DeriveKey(arm, firstSid, UdpAead.DirRelayToClient);
             if (!UdpAead.TryOpen(firstIn, f.Pair, f.Type, f.Seq, body, out var firstPt)) return false;
             lock (_gate)
             {
@@ -169,7 +169,7 @@ internal sealed class UdpCtrlChannel : IDisposable
                 // later is refused.
                 if (!rxCopy.Accept(f.Seq)) return false;
                 _sessionKey = _armKey;
-                _txKey = UdpAead.DeriveKey(_armKey, firstSid, "belnevo-aead-c2r-v2");
+                _txKey = UdpAead.DeriveKey(_armKey, firstSid, UdpAead.DirClientToRelay);
                 _rxKey = firstIn;
                 _sessionId = firstSid;
                 _armKey = null;

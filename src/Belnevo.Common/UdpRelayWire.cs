@@ -159,8 +159,8 @@ public sealed class ReliableUdpStream : Stream
         _pair = pair;
         // The direction labels are swapped by isHost, so each side's transmit key equals the other
         // side's receive key.
-        _txKey = UdpAead.DeriveKey(key, sessionId, isHost ? "belnevo-aead-h2v-v2" : "belnevo-aead-v2h-v2");
-        _rxKey = UdpAead.DeriveKey(key, sessionId, isHost ? "belnevo-aead-v2h-v2" : "belnevo-aead-h2v-v2");
+        _txKey = UdpAead.DeriveKey(key, sessionId, isHost ? UdpAead.DirHostToViewer : UdpAead.DirViewerToHost);
+        _rxKey = UdpAead.DeriveKey(key, sessionId, isHost ? UdpAead.DirViewerToHost : UdpAead.DirHostToViewer);
         _sessionId = sessionId;
         DirectPath.DisableUdpConnReset(_sock);
         try
