@@ -186,7 +186,7 @@ public sealed class UdpRelayClient : IDisposable
         // The challenge time must be within 60 s of local time. For example, 10 000 ms of drift
         // passes and 61 000 ms fails.
         var drift = Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - ts);
-        if (nonceB.Length != 16 || drift > 60000) throw new IOException("relay UDP: sınama süresi geçti");
+        if (nonceB.Length != UdpBootstrap.NonceSize || drift > UdpBootstrap.MaxSkewMs) throw new IOException("relay UDP: sınama süresi geçti");
         // The relay key is checked against the pin before any key agreement uses it.
         UdpRelayPin.Require(relayHost, relayPort, rk, relayPublicKey); // bilinen sunucu anahtarına bakar
         var keyRelay = UdpBootstrap.Agree(eph, relaySpki);

@@ -51,7 +51,7 @@ public static class UdpRelayWire
     public const int MaxPlain = 1105;
 
     /// <summary>Wire datagram'ının teorik max boyutu — IP MTU (1500) altı güvenli.</summary>
-    public const int MaxDatagram = 1161; // Header + MaxChunk
+    public const int MaxDatagram = Header + MaxChunk;
 
     /// <summary>
     /// Callers keep the payload within MaxChunk. A larger frame is rejected by TryParse on the
