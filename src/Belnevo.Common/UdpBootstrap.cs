@@ -76,18 +76,18 @@ public static class UdpBootstrap
     /// Always 32 bytes, the AES-256 key size that Seal and UdpAead expect.
     /// </summary>
     public static byte[] Hkdf(byte[] ikm, byte[] salt, string info) =>
-        HKDF.DeriveKey(HashAlgorithmName.SHA256, ikm, 32, salt, Encoding.UTF8.GetBytes(info));
+        HKDF.DeriveKey(HashAlgorithmName.SHA256, ikm, UdpAead.KeySize, salt, Encoding.UTF8.GetBytes(info));
 
     /// AES-GCM ile sarar; nonce'un ilk 12 baytı, AD olarak amaç kullanılır. Çıktı: hex(ciphertext + tag).
     public static string Seal(byte[] key, byte[] nonce, string plain, string purpose)
     {
         byte[] p = Encoding.UTF8.GetBytes(plain);
         var ct = new byte[p.Length];
-        // The tag is 16 bytes, equal to NonceSize, and only the first 12 nonce bytes go to
-        // AES-GCM. Example: a 10-byte UTF-8 value packs to 26 bytes, which is 52 hex chars.
-        var tag = new byte[NonceSize];
-        using var aes = new AesGcm(key, NonceSize);
-        aes.Encrypt(nonce.AsSpan(0, 12), p, ct, tag, Encoding.UTF8.GetBytes(purpose));
+        // The tag is 16 bytes, and only the first 12 nonce bytes go to AES-GCM. Example: a
+        // 10-byte UTF-8 value packs to 26 bytes, which is 52 hex chars.
+        var tag = new byte[UdpAead.TagSize];
+        using var aes = new AesGcm(key, UdpAead.TagSize);
+        aes.Encrypt(nonce.AsSpan(0, UdpAead.NonceSize), p, ct, tag, Encoding.UTF8.GetBytes(purpose));
         var packed = new byte[ct.Length + tag.Length];
         ct.CopyTo(packed); tag.CopyTo(packed.AsSpan(ct.Length));
         return Convert.ToHexString(packed);
@@ -101,13 +101,13 @@ public static class UdpBootstrap
         catch (FormatException) { return false; }
         // Packed length must be 17–256 bytes, so plaintext is 1–240 bytes. An empty sealed value
         // never opens.
-        if (p.Length is < NonceSize + 1 or > 256) return false;
-        int ctLen = p.Length - NonceSize;
+        if (p.Length is < UdpAead.TagSize + 1 or > 256) return false;
+        int ctLen = p.Length - UdpAead.TagSize;
         try
         {
             var pt = new byte[ctLen];
-            using var aes = new AesGcm(key, NonceSize);
-            aes.Decrypt(nonce.AsSpan(0, 12), p.AsSpan(0, ctLen), p.AsSpan(ctLen), pt, Encoding.UTF8.GetBytes(purpose));
+            using var aes = new AesGcm(key, UdpAead.TagSize);
+            aes.Decrypt(nonce.AsSpan(0, UdpAead.NonceSize), p.AsSpan(0, ctLen), p.AsSpan(ctLen), pt, Encoding.UTF8.GetBytes(purpose));
             plain = Encoding.UTF8.GetString(pt);
             return true;
         }
