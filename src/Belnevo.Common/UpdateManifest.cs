@@ -12,12 +12,6 @@ public sealed record UpdateManifest(
     string Signature = "")
 {
     /// <summary>
-    /// 200 × 1024 × 1024 bytes, i.e. 200 MiB.
-    /// </summary>
-    private const long MaxZipSize = 209_715_200L;
-    private const string DefaultZipUrl = "https://belnevo.example/belnevo.zip";
-
-    /// <summary>
     /// Signatures cover this exact text, without the signature itself. Changing the header, the
     /// field order or the separators invalidates every existing signature.
     /// </summary>
@@ -43,7 +37,7 @@ public sealed record UpdateManifest(
         // allow-list check.
         var zipUrl = GetString(root, "zipUrl")?.Trim() ?? "";
         if (zipUrl.Length == 0)
-            zipUrl = DefaultZipUrl;
+            zipUrl = AppUpdater.DefaultDownloadUrl;
         if (!AppUpdater.IsAllowedUrl(zipUrl))
             throw new InvalidDataException("İzin verilmeyen indirme adresi.");
 
@@ -57,13 +51,13 @@ public sealed record UpdateManifest(
             throw new InvalidDataException("Geçersiz exeSha256 değeri.");
         exeSha = exeSha!.Trim().ToLowerInvariant();
 
-        // A missing zipSize stays 0. A present one must be a JSON integer from 0 to MaxZipSize, so
-        // a quoted "1024" is rejected.
+        // A missing zipSize stays 0. A present one must be a JSON integer from 0 to
+        // AppUpdater.MaxZipBytes, so a quoted "1024" is rejected.
         long zipSize = 0;
         if (root.TryGetProperty("zipSize", out var sz))
         {
             if (sz.ValueKind != JsonValueKind.Number || !sz.TryGetInt64(out zipSize) ||
-                zipSize < 0 || zipSize > MaxZipSize)
+                zipSize < 0 || zipSize > AppUpdater.MaxZipBytes)
                 throw new InvalidDataException("Geçersiz zipSize değeri.");
         }
 
