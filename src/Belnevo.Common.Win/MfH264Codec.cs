@@ -15,9 +15,6 @@ namespace Belnevo.Common.Win;
 /// </summary>
 public sealed class MfH264Encoder : IDisposable
 {
-    private const uint MF_EVENT_FLAG_NO_WAIT = 1;
-    private const uint MEError = 1;
-
     private nint _mft, _evGen, _codec;
     private bool _isAsync;
     private bool _mftOwnsOutBuf;
@@ -127,7 +124,7 @@ public sealed class MfH264Encoder : IDisposable
                 var mbr = MfRuntime.CODECAPI_AVEncCommonMeanBitRate;
                 var gop = MfRuntime.CODECAPI_AVEncMPVGOPSize;
                 MfRuntime.CodecSetBool(codec, &ck, true);
-                MfRuntime.CodecSetU32(codec, &rcm, 0);                       // CBR
+                MfRuntime.CodecSetU32(codec, &rcm, MfRuntime.eAVEncCommonRateControlMode_CBR);
                 MfRuntime.CodecSetU32(codec, &mbr, (uint)bitrateBps);
                 // At 30 fps this is a GOP of 60 frames.
                 MfRuntime.CodecSetU32(codec, &gop, (uint)(fps * 2));          // keyframe every 2s
@@ -135,11 +132,11 @@ public sealed class MfH264Encoder : IDisposable
 
             if (MfRuntime.MFCreateMediaType(&oty) < 0 || oty == 0) return null;
             // The output type is set before the input type, the order encoder MFTs expect.
-            SetVideoType(oty, MfRuntime.MFVideoFormat_H264, w, h, fps, bitrateBps, 77 /*Main*/);
+            SetVideoType(oty, MfRuntime.MFVideoFormat_H264, w, h, fps, bitrateBps, MfRuntime.eAVEncH264VProfile_Main);
             if (MfRuntime.MftSetOutType(mft, 0, oty, 0) < 0)
             {
                 // Retry as Constrained Baseline if Main was rejected.
-                SetVideoType(oty, MfRuntime.MFVideoFormat_H264, w, h, fps, bitrateBps, 66 /*Baseline*/);
+                SetVideoType(oty, MfRuntime.MFVideoFormat_H264, w, h, fps, bitrateBps, MfRuntime.eAVEncH264VProfile_Base);
                 if (MfRuntime.MftSetOutType(mft, 0, oty, 0) < 0) return null;
             }
 
@@ -276,7 +273,7 @@ public sealed class MfH264Encoder : IDisposable
             int ir = MfRuntime.MftProcessIn(_mft, 0, sample, 0);
             // The input is retried only once after one output read. A second refusal falls through
             // to the fault below.
-            if (ir == unchecked((int)0xC00D36B5))
+            if (ir == MfRuntime.MF_E_NOTACCEPTING)
             {
                 // MFT not accepting input: drain output then re-feed.
                 var mid = ReadOutput(out bool midKey);
@@ -344,11 +341,11 @@ public sealed class MfH264Encoder : IDisposable
             nint ev = 0;
             // Polling with the no-wait flag and a 1 ms sleep keeps each wait bounded by maxWaitMs,
             // instead of blocking inside the event generator.
-            int hr = MfRuntime.EvGenGet(_evGen, MF_EVENT_FLAG_NO_WAIT, &ev);
-            if (hr == unchecked((int)0xC00D3E80)) // no event ready
+            int hr = MfRuntime.EvGenGet(_evGen, MfRuntime.MF_EVENT_FLAG_NO_WAIT, &ev);
+            if (hr == MfRuntime.MF_E_NO_EVENTS_AVAILABLE)
             {
                 if (Environment.TickCount64 >= deadline) return false;
-                System.Threading.Thread.Sleep(1);
+                Thread.Sleep(1);
                 continue;
             }
             if (hr < 0 || ev == 0) { IsFaulted = true; return false; }
@@ -358,7 +355,7 @@ public sealed class MfH264Encoder : IDisposable
             MfRuntime.ReleaseCom(ref ev);
             if (tr < 0) { IsFaulted = true; return false; }
 
-            if (evType == MEError)
+            if (evType == MfRuntime.MEError)
             {
                 IsFaulted = true;
                 return false;
@@ -401,7 +398,7 @@ public sealed class MfH264Encoder : IDisposable
                 }
                 uint status = 0;
                 int hr = MfRuntime.MftProcessOut(_mft, 0, 1, &out0, &status);
-                if (hr == unchecked((int)0xC00D6D61))
+                if (hr == MfRuntime.MF_E_TRANSFORM_STREAM_CHANGE)
                 {
                     MfRuntime.MFT_OUTPUT_STREAM_INFO info;
                     if (MfRuntime.MftGetOutInfo(_mft, 0, &info) >= 0)
@@ -515,7 +512,7 @@ public sealed class MfH264Decoder : IDisposable
         nint mft = 0, attrs = 0, codec = 0, inType = 0;
         try
         {
-            if (MfRuntime.CoCreateInstance(&clsid, 0, 1, &iid, &mft) < 0 || mft == 0) return null;
+            if (MfRuntime.CoCreateInstance(&clsid, 0, MfRuntime.CLSCTX_INPROC_SERVER, &iid, &mft) < 0 || mft == 0) return null;
 
             if (MfRuntime.MftGetAttrs(mft, &attrs) >= 0 && attrs != 0)
             {
@@ -642,7 +639,7 @@ public sealed class MfH264Decoder : IDisposable
             _pts += 333333;
 
             int hr = MfRuntime.MftProcessIn(_mft, 0, sample, 0);
-            if (hr == unchecked((int)0xC00D36B5))
+            if (hr == MfRuntime.MF_E_NOTACCEPTING)
             {
                 produced |= DrainOutput(destBmp);
                 hr = MfRuntime.MftProcessIn(_mft, 0, sample, 0);
@@ -682,14 +679,14 @@ public sealed class MfH264Decoder : IDisposable
                 int hr = MfRuntime.MftProcessOut(_mft, 0, 1, &out0, &status);
                 // On this result the NV12 type is renegotiated and the layout re-read. The retry
                 // still uses up one of the 4 iterations.
-                if (hr == unchecked((int)0xC00D6D61))
+                if (hr == MfRuntime.MF_E_TRANSFORM_STREAM_CHANGE)
                 {
                     // re-select NV12 and re-read the actual layout (stride / slice height).
                     if (!SelectNv12Output(_mft, Width, Height, out _outStride, out _outSliceHeight, out _mftOwnsOutBuf, out _outBufSize)) break;
                     continue;
                 }
                 // This result, like any other failure or a missing sample, ends the drain.
-                if (hr == unchecked((int)0xC00D6D72) || hr < 0 || out0.pSample == 0) break;
+                if (hr == MfRuntime.MF_E_TRANSFORM_NEED_MORE_INPUT || hr < 0 || out0.pSample == 0) break;
 
                 nint contig = 0;
                 try
