@@ -169,39 +169,39 @@ public sealed class UdpRelayClient : IDisposable
         // A fresh ephemeral key per handshake, disposed when it returns.
         using var eph = UdpBootstrap.NewKey();
         var ek = UdpBootstrap.PublicHex(eph);
-        var ok = await ch.SendCtrlWait(UdpBootstrap.Serialize(new CtrlMsg { Op = "hello", Role = role, Id = id, Ek = ek }),
+        var challenge = await ch.SendCtrlWait(UdpBootstrap.Serialize(new CtrlMsg { Op = "hello", Role = role, Id = id, Ek = ek }),
             "challenge", "reject", null, 25, 400, ct);
-        if (ok.GetProperty("op").GetString() == "reject") throw new IOException("relay UDP: kayıt reddedildi");
-        var rk = ok.GetProperty("rk").GetString() ?? "";
-        var challenge = ok.GetProperty("ek").GetString() ?? "";
-        var nonce = ok.GetProperty("nonce").GetString() ?? "";
-        var ts = ok.GetProperty("ts").GetInt64();
+        if (challenge.GetProperty("op").GetString() == "reject") throw new IOException("relay UDP: kayıt reddedildi");
+        var rk = challenge.GetProperty("rk").GetString() ?? "";
+        var relayEk = challenge.GetProperty("ek").GetString() ?? "";
+        var nonce = challenge.GetProperty("nonce").GetString() ?? "";
+        var ts = challenge.GetProperty("ts").GetInt64();
         // All three keys must parse, and the nonce must be 32 hex chars, i.e. 16 bytes.
-        if (!UdpBootstrap.TrySpki(rk, out var relaySpki) || !UdpBootstrap.TrySpki(challenge, out var viewerSpki)
-            || !UdpBootstrap.TrySpki(ek, out var ekSpki) || nonce.Length != 32)
+        if (!UdpBootstrap.TrySpki(rk, out var relaySpki) || !UdpBootstrap.TrySpki(relayEk, out var relayEkSpki)
+            || !UdpBootstrap.TrySpki(ek, out _) || nonce.Length != 32)
             throw new IOException("relay UDP: sınama bozuk");
-        byte[] nonceB;
-        try { nonceB = Convert.FromHexString(nonce); }
+        byte[] nonceBytes;
+        try { nonceBytes = Convert.FromHexString(nonce); }
         catch (FormatException) { throw new IOException("relay UDP: sınama bozuk"); }
         // The challenge time must be within 60 s of local time. For example, 10 000 ms of drift
         // passes and 61 000 ms fails.
         var drift = Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - ts);
-        if (nonceB.Length != UdpBootstrap.NonceSize || drift > UdpBootstrap.MaxSkewMs) throw new IOException("relay UDP: sınama süresi geçti");
+        if (nonceBytes.Length != UdpBootstrap.NonceSize || drift > UdpBootstrap.MaxSkewMs) throw new IOException("relay UDP: sınama süresi geçti");
         // The relay key is checked against the pin before any key agreement uses it.
         UdpRelayPin.Require(relayHost, relayPort, rk, relayPublicKey); // bilinen sunucu anahtarına bakar
-        var keyRelay = UdpBootstrap.Agree(eph, relaySpki);
-        var keyViewer = UdpBootstrap.Agree(eph, viewerSpki);
+        var staticShared = UdpBootstrap.Agree(eph, relaySpki);
+        var ephShared = UdpBootstrap.Agree(eph, relayEkSpki);
         var auth = new CtrlMsg { Op = "auth", Role = role, Id = id, Ek = ek, Nonce = nonce };
         byte[] keyCtrl;
         if (role == "host")
         {
             if (secret is null) throw new IOException("cihaz sırrı yok");
-            var wrapKey = UdpBootstrap.WrapKey(keyRelay, nonceB);
-            auth.Wrap = UdpBootstrap.Seal(wrapKey, nonceB, secret, "wrap");
-            auth.Proof = Convert.ToHexString(UdpBootstrap.Proof(secret, role, id, nonce, ek, rk, challenge, ts));
-            keyCtrl = UdpBootstrap.HostSessionKey(secret, keyViewer, nonceB);
+            var wrapKey = UdpBootstrap.WrapKey(staticShared, nonceBytes);
+            auth.Wrap = UdpBootstrap.Seal(wrapKey, nonceBytes, secret, "wrap");
+            auth.Proof = Convert.ToHexString(UdpBootstrap.Proof(secret, role, id, nonce, ek, rk, relayEk, ts));
+            keyCtrl = UdpBootstrap.HostSessionKey(secret, ephShared, nonceBytes);
         }
-        else keyCtrl = UdpBootstrap.ViewerKey(keyRelay, keyViewer, nonceB);
+        else keyCtrl = UdpBootstrap.ViewerKey(staticShared, ephShared, nonceBytes);
         // Armed before auth is sent, so the sealed reply can be opened.
         ch.Arm(keyCtrl);
         var miss = role == "viewer" ? "notfound" : "reject";

@@ -256,11 +256,11 @@ public sealed class ReliableUdpStream : Stream
                     idle = false;
                 }
 
-                bool justAckedSomething;
+                bool anyReceived;
                 lock (_rxGate)
-                    justAckedSomething = _rxNext > 0;
+                    anyReceived = _rxNext > 0;
 
-                if (_ackDirty && justAckedSomething && now - lastAck > AckEveryMs)
+                if (_ackDirty && anyReceived && now - lastAck > AckEveryMs)
                 {
                     uint ack;
                     lock (_rxGate)
@@ -326,7 +326,7 @@ public sealed class ReliableUdpStream : Stream
                                 break;
                             }
                             var drained = false;
-                            var ctrlOverflow = false;
+                            var outOfOrderOverflow = false;
                             lock (_rxGate)
                             {
                                 unchecked
@@ -341,7 +341,7 @@ public sealed class ReliableUdpStream : Stream
                                 }
                                 else if (!_ooo.ContainsKey(frame.Seq) && (_ooo.Count >= MaxOutOfOrderFrames || _oooBytes + plain.Length > MaxOutOfOrderBytes))
                                 {
-                                    ctrlOverflow = true;
+                                    outOfOrderOverflow = true;
                                 }
                                 else
                                 {
@@ -364,7 +364,7 @@ public sealed class ReliableUdpStream : Stream
                                 }
                                 }
                             }
-                            if (ctrlOverflow)
+                            if (outOfOrderOverflow)
                             {
                                 _open = false;
                             }
