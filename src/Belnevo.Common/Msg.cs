@@ -7,9 +7,9 @@ public enum Msg : byte
     /// Each value is the wire byte itself, so both peers must use the same numbers. 0 is unassigned
     /// and values cannot exceed 255.
     /// </summary>
-    AuthReq = 1,   // host -> viewer, şifreli: rastgele 32B meydan okuma
-    AuthOk = 2,    // viewer -> host: HMAC(şifre, meydan okuma)
-    AuthFail = 3,  // viewer reddetti
+    AuthReq = 1,   // viewer -> host: parola kanıtı [+ arayan adı ve ID]
+    AuthOk = 2,    // host -> viewer: parola kabul edildi
+    AuthFail = 3,  // host -> viewer: parola reddedildi (neden)
     Busy = 4,      // host meşgul (başka bir viewer bağlı)
     Info = 5,      // host -> viewer, şifreli: uzak ekran genişlik,yükseklik
     Frame = 6,     // host -> viewer: boyut + baytlar
@@ -25,7 +25,7 @@ public enum Msg : byte
     FrameAck = 13,   // viewer -> host: alınan son karenin onayı
     AcceptReq = 14,  // host -> viewer: onay isteği
     AcceptResp = 15, // viewer -> host: onay yanıtı
-    AuthChallenge = 16,
+    AuthChallenge = 16, // host -> viewer: nonce, salt, iterasyon [+ yetenekler]
     Elevate = 17,
     Chat = 18,       // her iki yön: düz yazı mesajı
     Clip = 19,       // her iki yön: metin panosu eşzamanlaması
