@@ -81,8 +81,8 @@ public static class AppUpdater
     /// <summary>
     /// Manifest imzasını pinlenmiş yayıncı sertifikasının açık anahtarıyla RSA-SHA256 doğrular.
     /// Geçersiz imza durumunda istemci yapılandırılmış manifesti hiçbir zaman uygulamaz.
-    /// <param name="utcNow">Testler için sabit UTC; null ise şimdiki zamana göre sertifika NotBefore/NotAfter kontrol edilir.</param>
     /// </summary>
+    /// <param name="utcNow">Testler için sabit UTC; null ise şimdiki zamana göre sertifika NotBefore/NotAfter kontrol edilir.</param>
     public static bool VerifyManifestSignature(
         UpdateManifest manifest,
         byte[]? trustedCertDer = null,
@@ -183,9 +183,9 @@ public static class AppUpdater
 
     /// <summary>
     /// Çalıştırılmadan önce mevcut exe üzerinde Authenticode doğrulaması (pinlenmiş yayıncı sertifikası).
+    /// </summary>
     /// <param name="expectedCertSha256">Beklenen SHA-256 imzalayıcı sertifika hash'i; varsayılan: gömülü yayıncı.</param>
     /// <param name="allowPinnedUntrustedRoot">Kendinden imzalı yayıncı kök güvenilmiyorsa (CERT_E_UNTRUSTEDROOT), sertifika parmak izi kontrolüyle devam edilir.</param>
-    /// </summary>
     public static bool VerifyAuthenticodeSigner(
         string exePath,
         string expectedCertSha256 = PinnedSigningCertSha256,

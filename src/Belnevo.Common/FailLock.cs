@@ -1,8 +1,9 @@
 namespace Belnevo.Common;
 
 /// <summary>
-/// Two limits apply. Thirty failures within a 60,000 window block until enough age out. Every fifth
-/// failure since the last Success sets a 60,000 lock, or 900,000 from the third such lock on.
+/// Two limits apply, in milliseconds. Thirty failures within a 60,000 window block until enough
+/// age out. Every fifth failure since the last Success sets a 60,000 lock, or 900,000 from the
+/// third such lock on.
 /// </summary>
 public sealed class FailLock {
     private readonly object _gate = new();
