@@ -134,8 +134,8 @@ public static class AppUpdater
         // cbStruct, then the path pointer at offset 8 or 4, hFile at 16 or 8, and pgKnownSubject
         // at 24 or 12.
         var fileInfoSize = IntPtr.Size == 8 ? 32 : 16;
-        var pFile = Marshal.StringToCoTaskMemUni(exePath);
-        var pWvTrust = Marshal.AllocHGlobal(fileInfoSize);
+        var pPath = Marshal.StringToCoTaskMemUni(exePath);
+        var pFileInfo = Marshal.AllocHGlobal(fileInfoSize);
         // cbStruct must equal the marshalled size of WintrustData: 88 bytes on 64-bit and 52 on
         // 32-bit.
         var data = new WintrustData
@@ -144,19 +144,19 @@ public static class AppUpdater
             dwUIChoice = WtdUiNone,
             fdwRevocationChecks = WtdRevokeNone,
             dwUnionChoice = WtdChoiceFile,
-            pFile = pWvTrust,
+            pFile = pFileInfo,
             dwStateAction = WtdStateActionVerify,
             dwProvFlags = WtdRevocationCheckNone | WtdCacheOnlyUrlRetrieval
         };
 
         try
         {
-            Marshal.WriteInt32(pWvTrust, 0, fileInfoSize);
-            Marshal.WriteIntPtr(pWvTrust, IntPtr.Size == 8 ? 8 : 4, pFile);
+            Marshal.WriteInt32(pFileInfo, 0, fileInfoSize);
+            Marshal.WriteIntPtr(pFileInfo, IntPtr.Size == 8 ? 8 : 4, pPath);
             // A zero hFile makes WinVerifyTrust open the file by path. A null pgKnownSubject lets
             // it detect the subject type.
-            Marshal.WriteIntPtr(pWvTrust, IntPtr.Size == 8 ? 16 : 8, IntPtr.Zero);
-            Marshal.WriteIntPtr(pWvTrust, IntPtr.Size == 8 ? 24 : 12, IntPtr.Zero);
+            Marshal.WriteIntPtr(pFileInfo, IntPtr.Size == 8 ? 16 : 8, IntPtr.Zero);
+            Marshal.WriteIntPtr(pFileInfo, IntPtr.Size == 8 ? 24 : 12, IntPtr.Zero);
 
             var result = WinVerifyTrust(IntPtr.Zero, ref action, ref data);
             if (result == 0)
@@ -176,8 +176,8 @@ public static class AppUpdater
             // may still point at them.
             data.dwStateAction = WtdStateActionClose;
             WinVerifyTrust(IntPtr.Zero, ref action, ref data);
-            Marshal.FreeHGlobal(pWvTrust);
-            Marshal.FreeCoTaskMem(pFile);
+            Marshal.FreeHGlobal(pFileInfo);
+            Marshal.FreeCoTaskMem(pPath);
         }
     }
 
