@@ -259,7 +259,7 @@ public sealed class MfH264Encoder : IDisposable
         {
             if (MfRuntime.MFCreateMemoryBuffer(yuvSize, &mbuf) < 0 || mbuf == 0) return null;
             byte* data = null;
-            if (MfRuntime.BufLock(mbuf, &data, null, null) < 0 || (nuint)data == 0) return null;
+            if (MfRuntime.BufLock(mbuf, &data, null, null) < 0 || data == null) return null;
             try { MfRuntime.BgraToNv12(srcBmp, data, Width, Height); }
             finally { MfRuntime.BufUnlock(mbuf); }
             MfRuntime.BufSetLen(mbuf, yuvSize);
@@ -419,7 +419,7 @@ public sealed class MfH264Encoder : IDisposable
                 {
                     if (MfRuntime.SampleToContigBuf(out0.pSample, &contig) < 0 || contig == 0) return null;
                     byte* data = null; uint len = 0;
-                    if (MfRuntime.BufLock(contig, &data, null, &len) < 0 || (nuint)data == 0 || len == 0) return null;
+                    if (MfRuntime.BufLock(contig, &data, null, &len) < 0 || data == null || len == 0) return null;
                     try
                     {
                         var nal = new byte[len];
@@ -627,7 +627,7 @@ public sealed class MfH264Decoder : IDisposable
         {
             if (MfRuntime.MFCreateMemoryBuffer((uint)annexB.Length, &mbuf) < 0 || mbuf == 0) return false;
             byte* data = null;
-            if (MfRuntime.BufLock(mbuf, &data, null, null) < 0 || (nuint)data == 0) return false;
+            if (MfRuntime.BufLock(mbuf, &data, null, null) < 0 || data == null) return false;
             try { Marshal.Copy(annexB, 0, (nint)data, annexB.Length); }
             finally { MfRuntime.BufUnlock(mbuf); }
             MfRuntime.BufSetLen(mbuf, (uint)annexB.Length);
@@ -693,7 +693,7 @@ public sealed class MfH264Decoder : IDisposable
                 {
                     if (MfRuntime.SampleToContigBuf(out0.pSample, &contig) < 0 || contig == 0) break;
                     byte* data = null; uint len = 0;
-                    if (MfRuntime.BufLock(contig, &data, null, &len) < 0 || (nuint)data == 0) break;
+                    if (MfRuntime.BufLock(contig, &data, null, &len) < 0 || data == null) break;
                     try
                     {
                         // use the MFT's actual NV12 layout (stride + slice/coded height), not assumed width*height.
